@@ -68,7 +68,7 @@ namespace DataFlex
                     
                 var records = (fileBytes.Length - 128) / 128;
 
-                for (var c = 0; c <= records; c++)
+                for (var c = 0; c < records; c++)
                 {
 
                     var rawFileName = GetString(fileBytes, 128 + c * 128, 41);

@@ -351,7 +351,7 @@ namespace DataFlex
             {
                 throw new Exception("Unable to create folder for library workspace!");
             }
-            string newWorkspaceTemplatePath = Path.Combine(dfSysInfo.VDFRootDir, "usr\\new");
+            string newWorkspaceTemplatePath = Path.Combine(dfSysInfo.VDFRootDir, "usr", "new");
             if (!Directory.Exists(newWorkspaceTemplatePath))
             {
                 throw new Exception("DataFlex not installed");
@@ -362,7 +362,7 @@ namespace DataFlex
             swsfile.Write("Version", dfVersion, "Properties");
             swsfile.Write("ConfigFile", ".\\Programs\\Config.ws", "WorkspacePaths");
 
-            IniFile cfgfile = new IniFile(Path.Combine(wsPath, "Programs\\Config.ws"));
+            IniFile cfgfile = new IniFile(Path.Combine(wsPath, "Programs", "Config.ws"));
             cfgfile.Write("Home", "..\\", "Workspace");
             cfgfile.Write("AppSrcPath", ".\\AppSrc", "Workspace");
             cfgfile.Write("AppHTMLPath", ".\\AppHtml", "Workspace");

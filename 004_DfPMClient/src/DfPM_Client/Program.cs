@@ -26,7 +26,7 @@ namespace dfpm
             HelpText = "Select Repository")]
         public string RepositoryUrl { get; set; }
 
-        [Option('r', "repository", Required = false,
+        [Option('r', "remove", Required = false,
             HelpText = "Remove Repository from List")]
         public string RemoveRepositoryUrl { get; set; }
 

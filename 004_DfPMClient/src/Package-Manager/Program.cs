@@ -11,6 +11,8 @@ using MoreLinq;
 using Newtonsoft.Json;
 using static System.Environment;
 using System.Runtime.InteropServices;
+using dfPackage = AllaRo.dfPackageClient.dfPackage;
+using RepositoryInfo = ModelClasses.RepositoryInfo;
 
 namespace dfpm
 {
@@ -156,7 +158,7 @@ namespace dfpm
                     return "";
                 }
                 Console.WriteLine(String.Format("Using Workspace: {0}", wsFileParam));
-                return wsFileParam;
+                return Path.GetFullPath(wsFileParam);
             }
 
         }
@@ -260,7 +262,7 @@ namespace dfpm
             else
             {
                 // find the highest version
-                vfound = pkgVersions.OrderByDescending(e => e.Major).ThenByDescending(e => e.Minor).ThenByDescending(e => e.Revision).ThenByDescending(e => e.Build).FirstOrDefault();
+                vfound = pkgVersions.OrderByDescending(e => e.Major).ThenByDescending(e => e.Minor).ThenByDescending(e => e.Build).ThenByDescending(e => e.Revision).FirstOrDefault();
             }
 
             Console.WriteLine("Package: {0}", opts.PackageId);
@@ -378,16 +380,16 @@ namespace dfpm
                 var installedprojects = ws.PackagesConfig.Packages.Where(s => s.PackageId.Equals(pkgconfig.PackageId)).ToList();
                 if (installedprojects != null && installedprojects.Count() > 0)
                 {
-                    foreach (var pkg in installedprojects)
+                    foreach (var installedPkg in installedprojects)
                     {
-                        Console.WriteLine("Uninstall Id[{0}]", pkg.PackageVersionId);
+                        Console.WriteLine("Uninstall Id[{0}]", installedPkg.PackageVersionId);
                         try
                         {
-                            UninstallPackage(ws, pkg);
+                            UninstallPackage(ws, installedPkg);
                         }
                         catch (Exception ex)
                         {
-                            throw new Exception(string.Format("Error Uninstalling Package {0}", pkg.Name), ex);
+                            throw new Exception(string.Format("Error Uninstalling Package {0}", installedPkg.Name), ex);
                         }
                     }
                 }
@@ -525,7 +527,7 @@ namespace dfpm
                         }
                         else
                         {
-                            DataFlexWorkspace PkgMgr = new DataFlexWorkspace(System.IO.Path.Combine(librariesSWSPath, srcFolder + "\\" + srcFolder + ".sws"));
+                            DataFlexWorkspace PkgMgr = new DataFlexWorkspace(System.IO.Path.Combine(librariesSWSPath, srcFolder, srcFolder + ".sws"));
                             var srcPath = PkgMgr.FullyQualifiedWsPath(PkgMgr.AppSrcPath);
                             // Now install the package manager source
                             zip.ExtractMatching(srcPath, component.Source.fileName);
@@ -590,7 +592,7 @@ namespace dfpm
                                 string binPath = Path.Combine(destination, zipfile.fileName);
                                 switch (zipfile.type)
                                 {
-                                    case dfPackageInfoComponent_Binary_Type.COMBin:
+                                    case dfPackageInfoComponent_Binary_Type.COM:
                                         Console.WriteLine("Registering COM control");
 
                                         IntPtr libhandle = LoadLibrary(binPath);
@@ -620,7 +622,7 @@ namespace dfpm
 
                                         FreeLibrary(libhandle);
                                         break;
-                                    case dfPackageInfoComponent_Binary_Type.COMInterop:
+                                    case dfPackageInfoComponent_Binary_Type.Interop:
                                         {
                                             Console.WriteLine("Registering Binary for COM Interop");
                                             System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(binPath);
@@ -677,7 +679,7 @@ namespace dfpm
             pkg.Name = pkgconfig.Name;
             pkg.PackageId = pkgconfig.PackageId;
             pkg.PackageVersionId = pkgconfig.Id;
-            pkg.Status = WorkspacePackageStatus.Enabled;
+            pkg.Status = WorkspacePackageStatus.Installed;
             pkg.Version = pkgconfig.Version;
             pkg.SourceRepository.Address = sourceRepo;
             Console.WriteLine("Adding Package to Workspace ");
@@ -864,7 +866,7 @@ namespace dfpm
                     {
                         throw new Exception("Failed to unlock zip!");
                     }
-                    if (zip.OpenZip(Path.Combine(currentRepositoryAddress, packageFile)))
+                    if (zip.OpenZip(packageFile))
                     {
                         //
                         // get package.json file from package
@@ -903,7 +905,7 @@ namespace dfpm
                                         pkg.LicenseUrl = pkginfo.LicenseUrl;
                                         pkg.ProjectUrl = pkginfo.ProjectUrl;
                                         pkg.Tags = pkginfo.Tags;
-                                        pkg.LocalFilePath = Path.Combine(currentRepositoryAddress, packageFile);
+                                        pkg.LocalFilePath = packageFile;
 
                                         packages.Add(pkg);
                                     }
@@ -1193,15 +1195,15 @@ namespace dfpm
             {
                 // remove this repo from the list
                 RepositoryEntry repo = repoSettings.repositories.Where(e => e.repositoryUrl.ToUpper() == opts.RemoveRepositoryUrl.ToUpper()).FirstOrDefault();
-                if (repo != null)
-                {
-                    repoSettings.repositories.Remove(repo);
-                }
                 if (DefaultRepository.repositoryUrl.ToUpper().Equals(opts.RemoveRepositoryUrl.ToUpper()))
                 {
                     // removed the default
                     Properties.Settings.Default.DefaultRepository = "";
                     repoSettings.defaultRepository = "";
+                }
+                if (repo != null)
+                {
+                    repoSettings.repositories.Remove(repo);
                 }
                 SaveRepositorySettings(repoSettings);
             }
