@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 using static dfpm.Tests.TestSupport;
@@ -17,19 +18,34 @@ namespace dfpm.Tests
         {
             string folder = NewFolder("repo");
             string cwd = Root;
+            string settings = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder("data"));
+            try
+            {
+                Assert.Contains("Connected to local folder repository", DfpmProcess(cwd, "repo", "-a", folder));
+                Assert.Contains("Url: " + folder, DfpmProcess(cwd, "repo"));
+                Assert.Contains("Please enter a valid url (http://...) or a folder", DfpmProcess(cwd, "repo", "-a", folder + "-missing"));
+                Assert.DoesNotContain(folder + "-missing", DfpmProcess(cwd, "repo"));
 
-            Assert.Contains("Connected to local folder repository", DfpmProcess(cwd, "repo", "-a", folder));
-            Assert.Contains("Url: " + folder, DfpmProcess(cwd, "repo"));
-            Assert.Contains("Please enter a valid url (http://...) or a folder", DfpmProcess(cwd, "repo", "-a", folder + "-missing"));
-            Assert.DoesNotContain(folder + "-missing", DfpmProcess(cwd, "repo"));
+                Assert.Contains("Set Default Repository", DfpmProcess(cwd, "repo", "--repository", folder));
+                Assert.Equal("Url: " + folder, DefaultUrl(DfpmProcess(cwd, "repo")));
 
-            Assert.Contains("Set Default Repository", DfpmProcess(cwd, "repo", "--repository", folder));
-            Assert.Equal("Url: " + folder, DefaultUrl(DfpmProcess(cwd, "repo")));
+                string removed = DfpmProcess(cwd, "repo", "--remove", folder);
+                Assert.Equal("Url: http://packages.example/dfPackage/", DefaultUrl(removed));
+                Assert.DoesNotContain(folder, removed);
+                Assert.DoesNotContain(folder, DfpmProcess(cwd, "repo"));
 
-            string removed = DfpmProcess(cwd, "repo", "--remove", folder);
-            Assert.Equal("Url: http://packages.example/dfPackage/", DefaultUrl(removed));
-            Assert.DoesNotContain(folder, removed);
-            Assert.DoesNotContain(folder, DfpmProcess(cwd, "repo"));
+                // the last one removed: an empty list, and the default again at the next start
+                string emptied = DfpmProcess(cwd, "repo", "-r", "http://packages.example/dfPackage/");
+                Assert.EndsWith("Repository List", emptied.Trim());
+                Assert.Equal("Url: http://packages.example/dfPackage/", DefaultUrl(DfpmProcess(cwd, "repo")));
+                DfpmProcess(cwd, "repo", "-a", folder);
+                Assert.Contains("Repository: " + folder, DfpmProcess(cwd, "packages", "-r", folder));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", settings);
+            }
         }
     }
 }

@@ -53,7 +53,7 @@ namespace dfpm.Tests
             Assert.Contains("Connected", output);
             Assert.Contains("Repo Name: Test Repository", output);
             Assert.Contains("Repo Owner: Tester", output);
-            Assert.Contains("Url: " + url, Dfpm("repo"));
+            Assert.Contains("Url: " + url + Environment.NewLine + "  Owner: Tester", Dfpm("repo"));
 
             string nowhere = "http://127.0.0.1:" + FreePort() + "/";
             Assert.DoesNotContain("Connected", Dfpm("repo", "-a", nowhere));

@@ -57,7 +57,7 @@ namespace dfpm
                 Properties.Settings.Default.Save();
             }
             repoSettings = JsonConvert.DeserializeObject<RepositorySettings>(Properties.Settings.Default.RepositoriesObject);
-            if (repoSettings == null)
+            if (repoSettings == null || repoSettings.repositories.Count == 0)
             {
                 // blank settings - create default
                 repoSettings = new RepositorySettings();
@@ -1269,6 +1269,7 @@ namespace dfpm
                     RepositoryEntry newrep = new RepositoryEntry();
                     newrep.repositoryUrl= repurl;
                     newrep.repositoryInfo.RepositoryName = repoInfo.RepositoryName;
+                    newrep.repositoryInfo.RepositoryOwner = repoInfo.RepositoryOwner;
 
                     if (DefaultRepository.repositoryUrl.ToUpper().Equals(repurl.ToUpper()))
                     {
@@ -1300,11 +1301,14 @@ namespace dfpm
             }
 
             RepositoryEntry defaultRepo = DefaultRepository;
-            Console.WriteLine("Default");
-            Console.WriteLine("  Name: {0}", defaultRepo.repositoryInfo.RepositoryName);
-            Console.WriteLine("  Url: {0}", defaultRepo.repositoryUrl);
-            Console.WriteLine("  Owner: {0}", defaultRepo.repositoryInfo.RepositoryOwner);
-            Console.WriteLine("");
+            if (defaultRepo != null)
+            {
+                Console.WriteLine("Default");
+                Console.WriteLine("  Name: {0}", defaultRepo.repositoryInfo.RepositoryName);
+                Console.WriteLine("  Url: {0}", defaultRepo.repositoryUrl);
+                Console.WriteLine("  Owner: {0}", defaultRepo.repositoryInfo.RepositoryOwner);
+                Console.WriteLine("");
+            }
 
             Console.WriteLine("Repository List");
             foreach (RepositoryEntry r in repoSettings.repositories) {
