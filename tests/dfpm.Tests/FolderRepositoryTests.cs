@@ -109,6 +109,13 @@ namespace dfpm.Tests
             Assert.Contains("Old.Pkg", info);
 
             Assert.Contains("Package Demo.Lib not installed in this workspace", Run("uninstall", "-p", "Demo.Lib", "-w", sws));
+
+            // a recorded package whose folders lie outside Libraries and AppHtml
+            Run("install", "-p", "Demo.Lib", "-r", repo, "-w", sws);
+            string installed = Path.Combine(ws, "packages", "Installed", newId.ToString());
+            File.WriteAllText(installed, File.ReadAllText(installed).Replace("\"DemoLib\"", "\"../Programs\"").Replace("\"demo.js\",\"Folder\":\"Custom\"", "\"demo.dll\",\"Folder\":\"../Programs\""));
+            Run("uninstall", "-p", "Demo.Lib", "-w", sws);
+            Assert.True(File.Exists(Path.Combine(ws, "Programs", "demo.dll")));
         }
 
         [Fact]
@@ -123,6 +130,15 @@ namespace dfpm.Tests
             File.WriteAllBytes(Path.Combine(broken, "No.Lib_1_0_0_0.zip"), ZipBytes("package.json", PackageJson("No.Lib", "1.0.0.0", Guid.NewGuid())));
             Assert.Contains("Install failed: Not a valid package!", Run("install", "-p", "No.Lib", "-r", broken, "-w", sws));
             Assert.DoesNotContain("No.Lib", Run("info", "-w", sws));
+
+            // a LibWS or AppHTML folder outside the workspace's Libraries or AppHtml
+            foreach (string folder in new[] { "DemoLib", "Custom" })
+            {
+                File.WriteAllBytes(Path.Combine(broken, folder + ".zip"), ZipBytes("package.json", PackageJson("Out." + folder, "1.0.0.0", Guid.NewGuid()).Replace("\"" + folder + "\"", "\"../../Outside\""),
+                    "DemoLib.zip", ZipBytes("DemoLib.sws", ""), "demo.js", ""));
+                Assert.Contains("Install failed: Not a valid package!", Run("install", "-p", "Out." + folder, "-r", broken, "-w", sws));
+                Assert.False(Directory.Exists(Path.Combine(Root, "Outside")));
+            }
 
             // a zip without package.json: the folder doesn't list it, and it doesn't install
             File.WriteAllBytes(Path.Combine(broken, "NoJson_1_0_0_0.zip"), ZipBytes("demo.js", "// no package.json"));

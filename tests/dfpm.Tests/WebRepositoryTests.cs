@@ -63,6 +63,7 @@ namespace dfpm.Tests
         [Fact]
         public void PackagesAndPackageListWhatTheServerHolds()
         {
+            Assert.Contains("Demo.Lib                       Demo.Lib Library", Dfpm("packages", "-r", url));
             Dfpm("repo", "-a", url);
             Dfpm("repo", "-s", url);
             string packages = Dfpm("packages");

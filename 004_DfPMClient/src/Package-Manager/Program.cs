@@ -431,6 +431,10 @@ namespace dfpm
                             throw new Exception("Not a valid package!", new Exception("LibWS Folder entry missing"));
                         }
                         string libWorkspaceDir = Path.Combine(librariesSWSPath, component.LibWS.Folder);
+                        if (!IsInFolder(librariesSWSPath, libWorkspaceDir))
+                        {
+                            throw new Exception("Not a valid package!", new Exception("LibWS Folder entry outside Libraries"));
+                        }
                         Console.WriteLine("Installing Library Workspace " + component.LibWS.SWS);
                         //
                         // Make sure Libraries folder exists
@@ -542,6 +546,10 @@ namespace dfpm
                         if (!string.IsNullOrEmpty(component.AppHTML.Folder))
                         {
                             html_root = Path.Combine(html_root, component.AppHTML.Folder);
+                            if (!IsInFolder(ws.FullyQualifiedWsPath(ws.AppHtmlPath), html_root))
+                            {
+                                throw new Exception("Not a valid package!", new Exception("AppHTML Folder entry outside AppHtml"));
+                            }
                         }
                         zip.ExtractMatching(html_root, component.AppHTML.fileName);
                         break;
@@ -757,7 +765,7 @@ namespace dfpm
                         //
                             string libDir = Path.Combine(librariesSWSPath, component.LibWS.Folder);
                             string libBackupDir = Path.Combine(librariesSWSPath, "Backup");
-                            if (Directory.Exists(libDir))
+                            if (Directory.Exists(libDir) && IsInFolder(librariesSWSPath, libDir))
                             {
                                 try
                                 {
@@ -822,7 +830,7 @@ namespace dfpm
                         //
                         Console.WriteLine("Deleting AppHTML component [" + component.AppHTML.fileName + "]");
 
-                        if (File.Exists(compPath))
+                        if (File.Exists(compPath) && IsInFolder(ws.FullyQualifiedWsPath(ws.AppHtmlPath), compPath))
                         {
                             File.Delete(compPath);
                         }
@@ -1016,6 +1024,12 @@ namespace dfpm
             return packageversions;
         }
 
+
+        // true when path lies inside folder, not the folder itself nor outside it
+        static bool IsInFolder(string folder, string path)
+        {
+            return Path.GetFullPath(path).StartsWith(Path.GetFullPath(folder) + Path.DirectorySeparatorChar);
+        } // IsInFolder
 
         static bool IsWebRepo(string repoUrl)
         {
@@ -1334,6 +1348,9 @@ namespace dfpm
                     InitWebServiceRepo(arepo);
                     return;
                 }
+                // a repository named on the command line that is not in the list
+                webService.repositoryAddress = optRepo;
+                return;
             }
             if (repo != null) {
                 InitWebServiceRepo(repo);
