@@ -140,6 +140,12 @@ namespace dfpm.Tests
                 Assert.False(Directory.Exists(Path.Combine(Root, "Outside")));
             }
 
+            // a packages.json that can't be read is not written over
+            string packagesJson = Path.Combine(Path.GetDirectoryName(sws), "packages.json");
+            File.WriteAllText(packagesJson, "{\"Packages\":[{\"PackageId\":\"Old.Pkg\"");
+            Assert.Contains("Unable to open DataFlex workspace", Run("install", "-p", "Demo.Lib", "-r", repo, "-w", sws));
+            Assert.Equal("{\"Packages\":[{\"PackageId\":\"Old.Pkg\"", File.ReadAllText(packagesJson));
+
             // a zip without package.json: the folder doesn't list it, and it doesn't install
             File.WriteAllBytes(Path.Combine(broken, "NoJson_1_0_0_0.zip"), ZipBytes("demo.js", "// no package.json"));
             Assert.DoesNotContain("NoJson", Run("packages", "-r", broken));

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 using DataFlex;
 using Xunit;
 using static dfpm.Tests.TestSupport;
@@ -29,6 +31,18 @@ namespace dfpm.Tests
             Assert.Contains("Current DataFlex Version: 19.1", output);
             Assert.Contains("AppSrc          .\\AppSrc", output);
             Assert.Contains("Old.Pkg", output);
+
+            // a machine whose decimal separator is a comma
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                Assert.Contains("Current DataFlex Version: 19.1", Dfpm("info", "-w", sws));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Assert.Contains("Workspace: Order Entry", DfpmProcess(folder, "info"));
             Assert.Contains("unable to find workspace in folder", DfpmProcess(NewFolder("empty"), "info"));

@@ -107,7 +107,7 @@ namespace DataFlex
         {
             try
             {
-                double dVer = Convert.ToDouble(version);
+                double dVer = Convert.ToDouble(version, System.Globalization.CultureInfo.InvariantCulture);
 
                 RootRegKey = "";
                 if (dVer < 18)

@@ -274,6 +274,7 @@ namespace DataFlex
                 }
                 catch (Exception e)
                 {
+                    return false;
                 }
             }
 
