@@ -7,7 +7,7 @@ using ModelClasses;
 
 namespace AllaRo.dfPackageClient
 {
-    #region PackageClient starts here
+    #region PackageClient
 
     /// dfPackage on the Client extends dfPackage on the server
     public class dfPackage : ModelClasses.dfPackage

@@ -98,7 +98,6 @@ namespace dfpm
         static void Main(string[] args)
         {
             LoadSettings();
-            RepositoryEntry repo = DefaultRepository;
 
             webService = new WebService();
 
@@ -323,7 +322,7 @@ namespace dfpm
                 return;
             }
 
-            if (!zip.OpenZip(Path.Combine(packagesPath, packageFilePath)))
+            if (!zip.OpenZip(packageFilePath))
             {
                 zip.CloseZip();
                 Console.WriteLine("Error opening Package");
@@ -377,10 +376,10 @@ namespace dfpm
             Console.WriteLine("Check Installed Packages");
             if (ws.PackagesConfig != null)
             {
-                var installedprojects = ws.PackagesConfig.Packages.Where(s => s.PackageId.Equals(pkgconfig.PackageId)).ToList();
-                if (installedprojects != null && installedprojects.Count() > 0)
+                var installedPackages = ws.PackagesConfig.Packages.Where(s => s.PackageId.Equals(pkgconfig.PackageId)).ToList();
+                if (installedPackages != null && installedPackages.Count() > 0)
                 {
-                    foreach (var installedPkg in installedprojects)
+                    foreach (var installedPkg in installedPackages)
                     {
                         Console.WriteLine("Uninstall Id[{0}]", installedPkg.PackageVersionId);
                         try
@@ -484,8 +483,7 @@ namespace dfpm
                         try
                         {
                             var wsFile = new IniFile(Path.Combine(libWorkspaceDir, component.LibWS.SWS));
-                            string dfVer = ws.dfVersion;
-                            wsFile.Write("Version", dfVer, "Properties");
+                            wsFile.Write("Version", ws.dfVersion, "Properties");
                         }
                         catch (Exception ex)
                         {
@@ -500,10 +498,6 @@ namespace dfpm
                         //
                         //
                         var srcFolder = "PackageManager";
-                        if (string.IsNullOrEmpty(srcFolder))
-                        {
-                            srcFolder = "PackageManager";
-                        }
 
                         if (!ws.FindLibrary("Libraries\\" + srcFolder + "\\" + srcFolder + ".sws"))
                         {
@@ -576,19 +570,19 @@ namespace dfpm
                             {
                                 throw new Exception("Not a valid package!", new Exception("Binaries component file missing"));
                             }
-                            Zip usrManualsZip = new Zip();
-                            if (!usrManualsZip.UnlockComponent("YOUR_CHILKAT_UNLOCK_CODE"))
+                            Zip binariesZip = new Zip();
+                            if (!binariesZip.UnlockComponent("YOUR_CHILKAT_UNLOCK_CODE"))
                             {
                                 throw new Exception("Failed to unlock zip!");
                             }
-                            usrManualsZip.OpenFromByteData(binaryFolderZipEntry.Copy());
+                            binariesZip.OpenFromByteData(binaryFolderZipEntry.Copy());
                             //
                             // iterate through the zips and extract them to their destination
                             //
                             string destination = ws.FullyQualifiedWsPath(ws.ProgramPath);
                             foreach (var zipfile in component.Binaries.Files)
                             {
-                                usrManualsZip.ExtractMatching(destination, zipfile.fileName);
+                                binariesZip.ExtractMatching(destination, zipfile.fileName);
                                 string binPath = Path.Combine(destination, zipfile.fileName);
                                 if (!File.Exists(binPath))
                                 {
@@ -608,16 +602,15 @@ namespace dfpm
                                         {
                                             Console.WriteLine("Registering Binary for COM Load Library failed");
                                         }
-                                        IntPtr pDllRegister = IntPtr.Zero;
-                                        pDllRegister = GetProcAddress(libhandle, "DllRegisterServer");
+                                        IntPtr pDllRegister = GetProcAddress(libhandle, "DllRegisterServer");
                                         if (pDllRegister == IntPtr.Zero)
                                         {
                                             Console.WriteLine("Unable to get required API from DLL");
                                         }
                                         else
                                         {
-                                            DllRegUnRegAPI delTestCd = (DllRegUnRegAPI)Marshal.GetDelegateForFunctionPointer(pDllRegister, typeof(DllRegUnRegAPI));
-                                            var regCode = delTestCd();
+                                            DllRegUnRegAPI dllRegisterServer = (DllRegUnRegAPI)Marshal.GetDelegateForFunctionPointer(pDllRegister, typeof(DllRegUnRegAPI));
+                                            var regCode = dllRegisterServer();
                                             if (regCode == 0)
                                             {
                                                 Console.WriteLine("Registration Successful.");
